@@ -59,8 +59,7 @@ namespace ePrintLegacyCleaning.Tests
         static string Spooled(string folder, string name, string driver = "")
         {
             var path = Path.Combine(Spool, folder, name);
-            if (driver != null)
-                File.WriteAllText(path, driver);
+            File.WriteAllText(path, driver);
             return path;
         }
 
