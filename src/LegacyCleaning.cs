@@ -116,11 +116,14 @@ namespace ePrintLegacyCleaning
         /// <summary>
         /// Steps run in a fixed order: pre-cleaning commands, queues, quiet uninstallers, folders,
         /// files, uninstall entries, registry keys, and print drivers last. Each step swallows its
-        /// own errors, so one failure never stops the later ones.
+        /// own errors, so one failure never stops the later ones. A list that is missing or can't be
+        /// read cleans nothing.
         /// </summary>
         public static void Clean(string file)
         {
             _systemCleanerXml = SystemCleanerXml.Create(file);
+            if (_systemCleanerXml == null)
+                return;
 
             // Each entry is passed as the whole argument string to Rundll32, for example
             // "printui.dll,PrintUIEntry ...".
@@ -160,19 +163,29 @@ namespace ePrintLegacyCleaning
         static void RemoveQueues(string driverName)
         {
             var printQueueEnumerationFlags = new[] { EnumeratedPrintQueueTypes.Local };
-            using (var currentServer = new LocalPrintServer())
+            try
             {
-                var queues = currentServer.GetPrintQueues(printQueueEnumerationFlags);
-                // Matches the exact driver name, case-sensitively; a queue whose driver name
-                // differs only in case is kept.
-                var drivers =
-                    queues.Where(printer => printer.QueueDriver.Name == driverName);
-                // Queues are removed one at a time through printui, each waiting for its process
-                // to exit, while the enumeration is still open.
-                foreach (var queue in drivers)
+                using (var currentServer = new LocalPrintServer())
+                using (var queues = currentServer.GetPrintQueues(printQueueEnumerationFlags))
                 {
-                    RemoveQueue(queue.Name);
+                    // Matches the exact driver name, case-sensitively; a queue whose driver name
+                    // differs only in case is kept.
+                    var drivers =
+                        queues.Where(printer => printer.QueueDriver.Name == driverName);
+                    // Queues are removed one at a time through printui, each waiting for its process
+                    // to exit, while the enumeration is still open.
+                    foreach (var queue in drivers)
+                    {
+                        RemoveQueue(queue.Name);
+                    }
+                    foreach (var queue in queues)
+                    {
+                        queue.Dispose();
+                    }
                 }
+            }
+            catch (Exception)
+            {
             }
         }
 
@@ -400,7 +413,7 @@ namespace ePrintLegacyCleaning
                 try
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(SystemCleanerXml));
-                    using (FileStream fileStream = new FileStream(file, FileMode.Open))
+                    using (FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read))
                     using (XmlReader reader = XmlReader.Create(fileStream))
                     {
                         systemCleanerXml = (SystemCleanerXml)serializer.Deserialize(reader);

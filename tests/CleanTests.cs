@@ -64,6 +64,21 @@ namespace ePrintLegacyCleaning.Tests
         }
 
         [Fact]
+        public void CleanSkipsAListItCannotReadAndReadsOneItCannotWrite()
+        {
+            EPrintLegacyCleaning.Clean(null);
+            EPrintLegacyCleaning.Clean(Path.Combine(_root, "missing.xml"));
+            EPrintLegacyCleaning.Clean(Make("broken.xml", "<SystemCleanerXml>"));
+            Make("App/file.txt");
+            var list = Make("held.xml", $@"<SystemCleanerXml><DeleteFolder Root=""{_root}"" SubPath=""App"" /></SystemCleanerXml>");
+            // Another reader that shares the file for reading only refuses writers, as a read-only
+            // file does for any user but root.
+            using (new FileStream(list, FileMode.Open, FileAccess.Read, FileShare.Read))
+                EPrintLegacyCleaning.Clean(list);
+            Assert.False(Exists("App"));
+        }
+
+        [Fact]
         public void DeleteFolderDeletesTheFolderAndItsParentWhenLeftEmpty()
         {
             Make("Alone/App/Sub/file.txt");
@@ -152,6 +167,20 @@ namespace ePrintLegacyCleaning.Tests
             Assert.False(File.Exists(first));
             Assert.False(File.Exists(second));
             Assert.True(File.Exists(other));
+
+            // With no spooler, listing the queues throws, and the later steps still run.
+            var windir = Environment.GetEnvironmentVariable("windir");
+            Environment.SetEnvironmentVariable("windir", _root);
+            Make("App/file.txt");
+            try
+            {
+                Clean($@"<RemoveQueues PrintDriverName=""Queue Driver"" /><DeleteFolder Root=""{_root}"" SubPath=""App"" />");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("windir", windir);
+            }
+            Assert.False(Exists("App"));
         }
 
         [Fact]
