@@ -148,11 +148,9 @@ namespace ePrintLegacyCleaning
         {
             try
             {
-                var list = Directory.GetFiles(root, match);
-                foreach (var file in list)
+                foreach (var file in Directory.GetFiles(root, match))
                 {
-                    var alFile = new DesktopFile(file);
-                    alFile.Delete();
+                    new DesktopFile(file).Delete();
                 }
             }
             catch (Exception)
