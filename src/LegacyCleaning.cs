@@ -168,11 +168,11 @@ namespace ePrintLegacyCleaning
                 {
                     // Matches the exact driver name, case-sensitively; a queue whose driver name
                     // differs only in case is kept.
-                    var drivers =
+                    var driverQueues =
                         queues.Where(printer => printer.QueueDriver.Name == driverName);
                     // Queues are removed one at a time through printui, each waiting for its process
                     // to exit, while the enumeration is still open.
-                    foreach (var queue in drivers)
+                    foreach (var queue in driverQueues)
                     {
                         RemoveQueue(queue.Name);
                     }
